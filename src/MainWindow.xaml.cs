@@ -89,7 +89,7 @@ namespace dekupeo_desktop
                         Directory.CreateDirectory(userDataFolder);
                     }
 
-                    await Dispatcher.InvokeAsync(async () =>
+                    await await Dispatcher.InvokeAsync(async () =>
                     {
                         var webViewOptions = new CoreWebView2EnvironmentOptions
                         {
