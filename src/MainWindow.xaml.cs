@@ -275,7 +275,7 @@ namespace dekupeo_desktop
             // Opening a project replaces the current one, so the user must confirm before a path
             // sent from another launch takes effect.
             var result = MessageBox.Show(
-                $"Do you want to open the project \"{System.IO.Path.GetFileName(filePath)}\"? Current unsaved work will be lost.",
+                $"Do you want to open the project \"{Path.GetFileName(filePath)}\"? Current unsaved work will be lost.",
                 "Open Project",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
