@@ -57,8 +57,8 @@ namespace dekupeo_desktop
                 await Task.Delay(100);
                 UpdateStatus("Checking backend services...");
 
-                string exePath = AppContext.BaseDirectory;
-                string fullBackendPath = Path.Combine(exePath, BackendPath);
+                string baseDirectory = AppContext.BaseDirectory;
+                string fullBackendPath = Path.Combine(baseDirectory, BackendPath);
 
                 if (!File.Exists(fullBackendPath))
                 {
